@@ -1,0 +1,9 @@
+namespace Ixtevik.XitAssistant.Model.Commands.XML
+{
+    public class StartDirectRec : Base
+    {
+        public StartDirectRec()
+        {
+        }
+    }
+}

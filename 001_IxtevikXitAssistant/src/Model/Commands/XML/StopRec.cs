@@ -1,0 +1,9 @@
+namespace Ixtevik.XitAssistant.Model.Commands.XML
+{
+    public class StopRec : Base
+    {
+        public StopRec()
+        {
+        }
+    }
+}
