@@ -76,6 +76,8 @@ namespace Ixtevik.XitAssistant
         /// </summary>
         public App()
         {
+            // Runs before MainWindowViewModel, the first reader of the settings.
+            this.UpgradeSettings();
             // Closing the main window would end the app, but MainWindow cancels its own closing
             // and hides instead, so the app keeps running in the tray.
             this.ShutdownMode = ShutdownMode.OnMainWindowClose;

@@ -186,6 +186,21 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// 表示状態変更時処理
+    /// </summary>
+    /// <param name="sender">イベント発行元オブジェクト</param>
+    /// <param name="e">イベント引数</param>
+    private void WindowIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        // The view model starts the recommendations while the window is shown and stops them when
+        // it is hidden.
+        if (this.DataContext is MainWindowViewModel viewModel)
+        {
+            viewModel.IsVisible = (bool)e.NewValue;
+        }
+    }
+
+    /// <summary>
     /// 最小化ボタンクリック
     /// </summary>
     /// <param name="sender">イベント発行元オブジェクト</param>

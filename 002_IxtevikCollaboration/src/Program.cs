@@ -181,7 +181,7 @@ namespace Ixtevik.Collaboration
 
                 //Assistantの再起動
                 dummy = false;
-                Ixtevik.Common.PixProcessUtility.Run(PARENT_PROCESS_NAME + ".exe", "Standby", false, ref dummy);
+                Ixtevik.Common.PixProcessUtility.Run(PARENT_PROCESS_NAME + ".exe", "Standby", false, out dummy);
             }
         }
     }

@@ -7,6 +7,7 @@ namespace Ixtevik.XitAssistant.Model
     {
         Idle = 0,
         Interpreting = 1,
+        AnalysisCanceled = 2,
     }
 
     /// <summary>

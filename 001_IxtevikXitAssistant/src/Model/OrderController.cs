@@ -289,7 +289,7 @@ namespace Ixtevik.XitAssistant.Model
                 ChatCompletionOptions chatCompletionOptions = new()
                 {
                     Temperature = (float)0,
-                    MaxTokens = (int)(OUTPUT_TOKEN_LENGTH_GPT35_TURBO_16K),
+                    MaxOutputTokenCount = (int)(OUTPUT_TOKEN_LENGTH_GPT35_TURBO_16K),
                     FrequencyPenalty = (float)0,
                     PresencePenalty = (float)0,
                 };
@@ -404,7 +404,7 @@ namespace Ixtevik.XitAssistant.Model
                 ChatCompletionOptions chatCompletionOptions = new()
                 {
                     Temperature = (float)0,
-                    MaxTokens = (int)(OUTPUT_TOKEN_LENGTH_GPT35_TURBO_16K), // OUTPUT_TOKEN_LENGTH_GPT35_TURBO_16K
+                    MaxOutputTokenCount = (int)(OUTPUT_TOKEN_LENGTH_GPT35_TURBO_16K), // OUTPUT_TOKEN_LENGTH_GPT35_TURBO_16K
                     FrequencyPenalty = (float)0,
                     PresencePenalty = (float)0,
                 };

@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Speech.Recognition;
+using System.Threading;
+using System.Threading.Tasks;
 using Ixtevik.XitAssistant.Common;
 using Eum = Ixtevik.XitAssistant.Common.EnumExtensions;
 using Prop = Ixtevik.XitAssistant.Properties.Settings;

@@ -8,7 +8,7 @@ using Ixtevik.XitAssistant.Common;
 using System.Windows;
 using Ixtevik.XitAssistant.Properties;
 using System.Windows.Threading;
-using PixCommon;
+using Ixtevik.Common;
 using CommunityToolkit.Mvvm.Input;
 
 namespace Ixtevik.XitAssistant.ViewModel
@@ -182,7 +182,7 @@ namespace Ixtevik.XitAssistant.ViewModel
             // Both ranking bubbles receive every ranking event, so each keeps only the ranking
             // matching its own type.
             if (
-                (MessageType == MessageType.AssistantViewRanking && args.RankingType == RankingType.Views)
+                (MessageType == MessageType.AssistantViewRanking && args.RankingType == RankingType.Preview)
                 || (MessageType == MessageType.AssistantReservationRanking && args.RankingType == RankingType.Reservation)
                 )
             {
@@ -495,7 +495,7 @@ namespace Ixtevik.XitAssistant.ViewModel
         private void SpeechRecognizerControllerSpeechRecognizeStateChangedEvent(object? sender, SpeechRecognizeState state)
         {
             // Leaving order recognition clears the partial voice text.
-            if (state == SpeechRecognizeState.Initial || state == SpeechRecognizeState.WaitingKeyword)
+            if (state == SpeechRecognizeState.Idle || state == SpeechRecognizeState.WaitingKeyword)
             {
                 UserVoiceText = String.Empty;
                 IsInputCompleted = false;

@@ -1,5 +1,5 @@
 using Ixtevik.XitAssistant.Model;
-using PixCommon;
+using Ixtevik.Common;
 using System;
 using System.Windows;
 

@@ -320,9 +320,9 @@ namespace Ixtevik.XitAssistant.ViewModel
         /// </summary>
         public bool CanExecuteActivateTextInputCommand()
         {
-            // False until the model leaves Uninitialized and the service list is Available, so
+            // False until the model leaves StartingUp and the service list is Available, so
             // typed input stays off during startup.
-            if(ModelManager.GetInstance().ModelState == Common.ModelState.Uninitialized)
+            if(ModelManager.GetInstance().ModelState == ModelState.StartingUp)
             {
                 return false;
             }
@@ -482,7 +482,7 @@ namespace Ixtevik.XitAssistant.ViewModel
 
         private void GetRankingEvent(Object? sender, GetRankingEventArgs args)
         {
-            if(args.RankingType == RankingType.ViewRanking)
+            if(args.RankingType == Common.RankingType.Preview)
             {
                 ActiveMessageType = MessageType.AssistantViewRanking;
             }
@@ -671,14 +671,14 @@ namespace Ixtevik.XitAssistant.ViewModel
                     case ModelState.Idle:
                         // A successful ranking order opens the matching panel and marks only that
                         // panel as activated.
-                        if (arg.HandledOrderType == Common.OrderType.Ranking && arg.OrderResult == Common.OrderResultType.Succeeded)
+                        if (arg.HandledOrderType == Common.OrderType.Ranking && arg.OrderResult == Common.ReturnCode.OK)
                         {
                             ActiveMessageType = MessageType.AssistantViewRanking;
                             IsCompactMode = false;
                             AssistantViewRankingVM.IsActivated = true;
                             AssistantReservationRankingVM.IsActivated = false;
                         }
-                        else if (arg.HandledOrderType == Common.OrderType.ReservationRanking && arg.OrderResult == Common.OrderResultType.Succeeded)
+                        else if (arg.HandledOrderType == Common.OrderType.ReservationRanking && arg.OrderResult == Common.ReturnCode.OK)
                         {
                             ActiveMessageType = MessageType.AssistantReservationRanking;
                             IsCompactMode = false;
@@ -722,7 +722,7 @@ namespace Ixtevik.XitAssistant.ViewModel
                 return;
             }
 
-            AssistantViewRankingVM.UpdateRankingInfo(new List<RankingProgramInfo>() { e }, doRecommendInfoUpdate: true);
+            AssistantViewRankingVM.UpdateRankingInfo(new List<RankingProgramInfo>() { e }, enableUserInput: true);
             ActiveMessageType = MessageType.AssistantViewRanking;
             AssistantViewRankingVM.IsActivated = true;
             AssistantReservationRankingVM.IsActivated = false;

@@ -1,4 +1,4 @@
-using PixCommon;
+using Ixtevik.Common;
 using Ixtevik.XitAssistant.Common;
 using Ixtevik.XitAssistant.Model;
 using System;

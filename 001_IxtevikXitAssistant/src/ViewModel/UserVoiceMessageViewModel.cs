@@ -79,9 +79,9 @@ namespace Ixtevik.XitAssistant.ViewModel
 
         private void SpeechRecognizerControllerSpeechRecognizeStateChangedEvent(object? sender, SpeechRecognizeState state)
         {
-            // Returning to Initial or WaitingKeyword ends the utterance, so the bubble is emptied
+            // Returning to Idle or WaitingKeyword ends the utterance, so the bubble is emptied
             // and marked incomplete.
-            if (state == SpeechRecognizeState.Initial || state == SpeechRecognizeState.WaitingKeyword)
+            if (state == SpeechRecognizeState.Idle || state == SpeechRecognizeState.WaitingKeyword)
             {
                 UserMessageText = string.Empty;
                 IsInputCompleted = false;
