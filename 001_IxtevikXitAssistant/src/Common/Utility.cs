@@ -5,7 +5,7 @@ namespace Ixtevik.XitAssistant.Common
     public static class Utility
     {
         // Key: 256/8 = 32byte
-        private const string ENC_KEY = "YOUR_BASE64_ENCODED_256BIT_KEY";
+        private const string ENC_KEY = "H/sA+SHTRiNguN86y0q/V3Lnho9QdV8hkEUuGsInC9E=";
 
         /// <summary>
         /// 暗号化された文字列を復号する

@@ -8,6 +8,7 @@ using Azure.AI.OpenAI;
 using System.Linq;
 using OpenAI.Chat;
 using Ixtevik.XitAssistant.Common;
+using Ixtevik.XitAssistant.Properties;
 
 namespace Ixtevik.XitAssistant.Model
 {
@@ -185,10 +186,10 @@ namespace Ixtevik.XitAssistant.Model
             // The service version in config and in the client options must be changed together.
             GPTConfiguration config = new()
             {
-                Endpoint = ("https://chat-service.example/"),
+                Endpoint = (Settings.Default.ChatEndpoint),
                 Version = ("2024-06-01"),
                 DeploymentName = ("command_assistant_gpt"),
-                Key = (Utility.GetDecStr("<ENCRYPTED_AZURE_OPENAI_KEY>"))
+                Key = (Utility.GetDecStr("hFA4qBEWkQ6TaWqcqsqZrgx1EGgkgGtgnCSwEsuhR7IBvXdBzqPHVpw6eUUGbz20J9roWvsAf7YDnag0Mm6F9Q=="))
             };
 
             // The client is created only here; the request methods must not be called before

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Ixtevik.XitAssistant.Common;
+using Ixtevik.XitAssistant.Properties;
 
 namespace Ixtevik.XitAssistant.Model
 {
@@ -68,11 +69,9 @@ namespace Ixtevik.XitAssistant.Model
     {
         private static HttpClient? sHttpClient;
 
-        // サーバーアドレス
-        private const string DTV_SERVER = ("https://program-ranking.example/");	// 頼れる君
         private const string ACCEPT_HEADER = ("application/json");
         // API-KEY
-        private const string API_KEY = ("<ENCRYPTED_API_KEY>");
+        private const string API_KEY = ("xq1xuL+JB+ILLOJPNnkfueGiy7Yvb5ddas9lmLqJk3lCeXi2alnlEKR1iD9lUVFeXTfvRhpJU4iWshgISC98AA==");
 
 
         // サービス情報
@@ -279,7 +278,7 @@ namespace Ixtevik.XitAssistant.Model
                 });
 
                 // サーバURLの設定
-                sHttpClient.BaseAddress = new Uri((DTV_SERVER));
+                sHttpClient.BaseAddress = new Uri((Settings.Default.RankingServerAddress));	// 頼れる君
 
                 // HTTPリクエストデフォルトヘッダの設定
                 sHttpClient.DefaultRequestHeaders.Add("X-Api-Key", Utility.GetDecStr(API_KEY));
