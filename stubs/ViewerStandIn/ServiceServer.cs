@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -20,6 +21,8 @@ namespace Ixtevik.StandIn
         private const string RANKING_KEY_HEADER = "X-Api-Key";
         private const CompareOptions ROUGH = CompareOptions.IgnoreCase | CompareOptions.IgnoreWidth;
         private static readonly CompareInfo sCompare = CultureInfo.InvariantCulture.CompareInfo;
+        /// <summary>Leaves Japanese text readable in the answers and in what is printed.</summary>
+        private static readonly JsonSerializerOptions sJson = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
         private readonly List<Channel> mChannels;
         private readonly HttpListener mListener = new HttpListener();
@@ -123,7 +126,7 @@ namespace Ixtevik.StandIn
                 model = "stand-in",
                 choices = new[] { new { index = 0, message = new { role = "assistant", content = answer }, finish_reason = "stop" } },
                 usage = new { prompt_tokens = 0, completion_tokens = 0, total_tokens = 0 },
-            });
+            }, sJson);
         }
 
         /// <summary>
@@ -187,7 +190,7 @@ namespace Ixtevik.StandIn
                     rank = i + 1,
                     count = e.Count,
                 });
-            return JsonSerializer.Serialize(entries, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+            return JsonSerializer.Serialize(entries, sJson);
         }
 
         public void Dispose() => mListener.Close();
