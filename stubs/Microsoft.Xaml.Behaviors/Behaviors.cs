@@ -69,16 +69,17 @@ namespace Microsoft.Xaml.Behaviors
 
     public static class Interaction
     {
-        private static readonly DependencyProperty TriggersProperty = DependencyProperty.RegisterAttached(
-            "ShadowTriggers", typeof(TriggerCollection), typeof(Interaction));
+        // Registered under another name than Triggers, so XAML reaches the collection through GetTriggers.
+        private static readonly DependencyProperty TriggerCollectionProperty = DependencyProperty.RegisterAttached(
+            "TriggerCollection", typeof(TriggerCollection), typeof(Interaction));
 
         public static TriggerCollection GetTriggers(DependencyObject obj)
         {
-            var triggers = (TriggerCollection)obj.GetValue(TriggersProperty);
+            var triggers = (TriggerCollection)obj.GetValue(TriggerCollectionProperty);
             if (triggers == null)
             {
                 triggers = new TriggerCollection(obj);
-                obj.SetValue(TriggersProperty, triggers);
+                obj.SetValue(TriggerCollectionProperty, triggers);
             }
             return triggers;
         }
