@@ -89,6 +89,34 @@ namespace Ixtevik.XitAssistant.Tests
             await answered;
         }
 
+        [Fact]
+        public async Task CancellingWhileTheServiceThinksReturnsNullAndFreesTheController()
+        {
+            string address = StandIns.FreeAddress();
+            using var listener = new HttpListener();
+            listener.Prefixes.Add(address);
+            listener.Start();
+            Settings.Default["ChatEndpoint"] = address;
+            var controller = NewOrderController();
+            var shown = new[] { new RankingProgramInfo { ProgramName = "大自然紀行" } };
+
+            // The service takes each request and never answers; the caller gives up on each.
+            foreach (var call in new System.Func<CancellationToken, Task<object>>[]
+            {
+                async token => await controller.GetCommandAsync(token, "EPG", StandIns.LocalServices()),
+                async token => await controller.GetContentIndexAsyncToRecommend(token, "一番目", shown),
+            })
+            {
+                using var cancel = new CancellationTokenSource();
+                var result = call(cancel.Token);
+                var asked = listener.GetContextAsync();
+                Assert.Same(asked, await Task.WhenAny(asked, Task.Delay(10000)));
+                cancel.Cancel();
+                Assert.Same(result, await Task.WhenAny(result, Task.Delay(10000)));
+                Assert.Null(await result);
+            }
+        }
+
         [Theory]
         [InlineData("Broadcast TD", OrderType.Broadcast, BroadcastType.TD, 0u)]
         [InlineData("Broadcast BS", OrderType.Broadcast, BroadcastType.BS, 0u)]

@@ -295,7 +295,7 @@ namespace Ixtevik.XitAssistant.Model
                     PresencePenalty = (float)0,
                 };
 
-                // This object is built but never passed to the request below.
+                // This object is built but never passed; the request below takes the token itself.
                 System.ClientModel.Primitives.RequestOptions requestOption = new()
                 {
                     CancellationToken = cancellationToken,
@@ -305,7 +305,7 @@ namespace Ixtevik.XitAssistant.Model
                 var getCommandTask = chatClient.CompleteChatAsync(
                     messages,
                     chatCompletionOptions,
-                    cancellationToken: CancellationToken.None);
+                    cancellationToken: cancellationToken);
 
                 // The task is queued before awaiting so that concurrent calls see a non-empty
                 // queue and return null.
@@ -419,7 +419,7 @@ namespace Ixtevik.XitAssistant.Model
                 var getCommandTask = chatClient.CompleteChatAsync(
                     messages,
                     chatCompletionOptions,
-                    cancellationToken: CancellationToken.None);
+                    cancellationToken: cancellationToken);
 
                 mTaskQueue.Enqueue(getCommandTask);
                 var chatCompletion = (await getCommandTask).Value;
