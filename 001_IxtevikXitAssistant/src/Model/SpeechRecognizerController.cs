@@ -194,6 +194,9 @@ namespace Ixtevik.XitAssistant.Model
             mKeywordRecognition.LoadGrammarCompleted -= KeyworkRecognitionLoadGrammarCompleted;
             mKeywordRecognition.Dispose();
             mKeywordRecognition = null;
+            // The device is bound again when a new engine loads its grammar; until then keyword
+            // listening does not start.
+            mHasDefaultDevice = false;
         }
         #endregion
 
@@ -244,6 +247,10 @@ namespace Ixtevik.XitAssistant.Model
                 mOrderRecognizer.ContinuousRecognitionSession.Completed -= ContinuousRecognitionSessionCompleted;
                 mOrderRecognizer.StateChanged -= OrderRecognizerStateChanged;
                 mOrderRecognizer.HypothesisGenerated -= HypothesisGenerated;
+                // A pending forced cancel must not reach the released recognizer.
+                mRecognizeCancelTaskTokenSource?.Cancel();
+                mRecognizeCancelTaskTokenSource?.Dispose();
+                mRecognizeCancelTaskTokenSource = null;
                 mOrderRecognizer.Dispose();
                 mOrderRecognizer = null;
                 UpdateRecognizeState();
@@ -424,13 +431,14 @@ namespace Ixtevik.XitAssistant.Model
             {
 
                 // Set before StartAsync so that a wake word arriving meanwhile is dropped by the
-                // IsWaitingOrder guard above. It is not cleared when StartAsync fails.
+                // IsWaitingOrder guard above. It is cleared again when StartAsync fails.
                 IsWaitingOrder = true;
                 UpdateRecognizeState();
                 await mOrderRecognizer.ContinuousRecognitionSession.StartAsync();
             }
             catch (Exception e)
             {
+                IsWaitingOrder = false;
                 // HResult is a signed int, so the unsigned constant is reinterpreted with
                 // unchecked to compare the same 32 bits.
                 if (e.HResult == unchecked((int)H_RESULT_PRIVACY_STATEMENT_DECLINED))
@@ -546,7 +554,8 @@ namespace Ixtevik.XitAssistant.Model
             if (
                 status == Windows.Media.SpeechRecognition.SpeechRecognitionResultStatus.TimeoutExceeded
                 ||
-                status == Windows.Media.SpeechRecognition.SpeechRecognitionResultStatus.UserCanceled
+                (status == Windows.Media.SpeechRecognition.SpeechRecognitionResultStatus.UserCanceled
+                && string.IsNullOrEmpty(this.GeneratedOrderInput))
             )
             {
                 notifyTimeout = true;
