@@ -117,10 +117,15 @@ namespace Ixtevik.XitAssistant
                     return;
                 }
             }
+            catch (System.Threading.AbandonedMutexException)
+            {
+                // A previous instance ended without releasing the mutex; the wait still made this
+                // instance its owner, so startup goes on.
+            }
             catch (Exception)
             {
-                // Any failure to create or take the mutex is handled the same way as finding a
-                // running instance.
+                // Any other failure to create or take the mutex is handled the same way as finding
+                // a running instance.
                 this.Shutdown();
 
                 SendArgumentsToExistingInstance(e.Args);
@@ -230,6 +235,7 @@ namespace Ixtevik.XitAssistant
             this.mMainWindowViewModel.PrivacyStatementDeclinedEvent -= this.MainWindowViewModelPrivacyStatementDeclinedEvent;
             if (this.mPipeServerTaskCancellationTokenSource != null)
             {
+                this.mPipeServerTaskCancellationTokenSource.Cancel();
                 this.mPipeServerTaskCancellationTokenSource.Dispose();
                 this.mPipeServerTaskCancellationTokenSource = null;
             }
