@@ -471,8 +471,8 @@ namespace Ixtevik.XitAssistant.Model
 		}
 
 		/// <summary>
-		/// No event is raised when the state is unchanged, so a repeated Idle result after Idle
-		/// carries no order outcome to listeners.
+		/// No event is raised when the state is unchanged, unless it carries an order outcome, such
+		/// as an Idle result after Idle.
 		/// </summary>
 		private void UpdateModelState( 
 			ModelState state, 
@@ -480,7 +480,7 @@ namespace Ixtevik.XitAssistant.Model
 			OrderType executedOrder= OrderType.Unclassifiable,
 			ReturnCode orderResult= ReturnCode.NotSupportedOrder )
 		{
-			if (ModelState == state )
+			if (ModelState == state && !executeOrder )
 				return;
 
 			ModelState= state;

@@ -101,7 +101,15 @@ namespace Ixtevik.XitAssistant.Model
 
 			sRecommendationTimer = new Timer(cRecommendationSpan);
 			sRecommendationTimer.Elapsed += async (s, e) => {
-				await RecommendCurrentProgram();
+				// A failed fetch only skips this tick; the handler runs on a pool thread, where an
+				// exception would end the process.
+				try
+				{
+					await RecommendCurrentProgram();
+				}
+				catch (Exception)
+				{
+				}
 			};
 			sRecommendationTimer.AutoReset = true;
 			sRecommendationTimer.Start();

@@ -99,18 +99,26 @@ namespace Ixtevik.XitAssistant.Model
         /// <summary>
         /// Combines the TD, BS and CS results, sorted by Count descending; ties are ordered by
         /// broadcast type. Each part calls the singleton controller rather than this instance, so
-        /// both must be the same object to use the same service list.
+        /// both must be the same object to use the same service list. A part that throws, such as
+        /// on a transport failure, gives null, the callers' sign of failure.
         /// </summary>
         public async Task<List<RankingProgramInfo>> GetRankingAsync()
         {
             List<RankingProgramInfo> ranking;
 
-            // 地上波、BS、CS別に取得して、結合し、降順で返す
-            ranking = (await ModelManager.GetInstance().ProgramInfoController.GetRankingAsync(BroadcastType.TD));
-            var ranking2 = (await ModelManager.GetInstance().ProgramInfoController.GetRankingAsync(BroadcastType.BS));
-            ranking.AddRange(ranking2);
-            var ranking3 = (await ModelManager.GetInstance().ProgramInfoController.GetRankingAsync(BroadcastType.CS));
-            ranking.AddRange(ranking3);
+            try
+            {
+                // 地上波、BS、CS別に取得して、結合し、降順で返す
+                ranking = (await ModelManager.GetInstance().ProgramInfoController.GetRankingAsync(BroadcastType.TD));
+                var ranking2 = (await ModelManager.GetInstance().ProgramInfoController.GetRankingAsync(BroadcastType.BS));
+                ranking.AddRange(ranking2);
+                var ranking3 = (await ModelManager.GetInstance().ProgramInfoController.GetRankingAsync(BroadcastType.CS));
+                ranking.AddRange(ranking3);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
             return ranking.OrderByDescending(prg => prg.Count).ThenBy(prg => prg.BroadcastType).ToList();
         }
 
@@ -188,18 +196,25 @@ namespace Ixtevik.XitAssistant.Model
         }
 
         /// <summary>
-        /// Same merge and order as GetRankingAsync, but for reservation counts.
+        /// Same merge, order and null on failure as GetRankingAsync, but for reservation counts.
         /// </summary>
         public async Task<List<RankingProgramInfo>> GetReservationRankingAsync()
         {
             List<RankingProgramInfo> ranking;
 
-            // 地上波、BS、CS別に取得して、結合し、降順で返す
-            ranking = (await ModelManager.GetInstance().ProgramInfoController.GetReservationRanking(BroadcastType.TD));
-            var ranking2 = (await ModelManager.GetInstance().ProgramInfoController.GetReservationRanking(BroadcastType.BS));
-            ranking.AddRange(ranking2);
-            var ranking3 = (await ModelManager.GetInstance().ProgramInfoController.GetReservationRanking(BroadcastType.CS));
-            ranking.AddRange(ranking3);
+            try
+            {
+                // 地上波、BS、CS別に取得して、結合し、降順で返す
+                ranking = (await ModelManager.GetInstance().ProgramInfoController.GetReservationRanking(BroadcastType.TD));
+                var ranking2 = (await ModelManager.GetInstance().ProgramInfoController.GetReservationRanking(BroadcastType.BS));
+                ranking.AddRange(ranking2);
+                var ranking3 = (await ModelManager.GetInstance().ProgramInfoController.GetReservationRanking(BroadcastType.CS));
+                ranking.AddRange(ranking3);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
             return ranking.OrderByDescending(prg => prg.Count).ThenBy(prg => prg.BroadcastType).ToList();
 
         }
