@@ -94,7 +94,7 @@ namespace Ixtevik.XitAssistant.View
         private static Brush CreateTextBoxBackGroundBrush(PlaceholderTextBox textBox, string placeHolderText)
         {
             // The hint brush is used only when both the text is empty and a placeholder is set;
-            // otherwise the background is a VisualBrush of the text box itself.
+            // otherwise the background is plain and transparent, as around the hint.
             if (string.IsNullOrEmpty(textBox.Text) && !string.IsNullOrEmpty(placeHolderText))
             {
                 // Stretch.None with left and centre alignment draws the hint at its natural size
@@ -114,7 +114,7 @@ namespace Ixtevik.XitAssistant.View
                 return visualBrush;
             }
 
-            return new VisualBrush(textBox);
+            return Brushes.Transparent;
         }
     }
 }

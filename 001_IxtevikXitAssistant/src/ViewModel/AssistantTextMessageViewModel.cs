@@ -71,8 +71,8 @@ namespace Ixtevik.XitAssistant.ViewModel
         }
 
         /// <summary>
-        /// Idle and keyword waiting show service-list problems first; Available leaves the current
-        /// message unchanged unless this is the first show.
+        /// Idle and keyword waiting show service-list problems first; Available shows the first-show
+        /// text, or clears a startup or service-list message and leaves a reply unchanged.
         /// </summary>
         private void UpdateAssistantMessage(ModelState modelState, ServiceListState serviceListState)
         {
@@ -102,6 +102,13 @@ namespace Ixtevik.XitAssistant.ViewModel
                                 if (Properties.Settings.Default.IsFirstShow)
                                 {
                                     AssistantMessage = Properties.Resources.MGS_FIRST_INFO;
+                                }
+                                else if (AssistantMessage == Properties.Resources.MSG_WAITING_INITIALIZE
+                                    || AssistantMessage == Properties.Resources.MSG_ERR_NO_XIT
+                                    || AssistantMessage == Properties.Resources.MSG_ERR_GET_SERVICE_LIST_FAILED
+                                    || AssistantMessage == Properties.Resources.MSG_ERR_SERVICE_LIST_EMPTY)
+                                {
+                                    AssistantMessage = string.Empty;
                                 }
                                 break;
                             default:

@@ -87,11 +87,15 @@ namespace Ixtevik.XitAssistant.ViewModel
                     {
                         // Fire and forget: the setter returns at once, and the three-second wait
                         // plus the first recommendation run off the UI thread before the recurring
-                        // timer starts.
+                        // timer starts. A window hidden during the wait starts neither.
                         _ = Task.Run(async () =>
                         {
                             // 3秒待つ(起動時などすぐには取れないため)
                             await Task.Delay(3000);
+                            if (!IsVisible)
+                            {
+                                return;
+                            }
                             // 最初にデータを取りに行く
                             await ModelManager.GetInstance().RecommendCurrentProgram();
                             // 動きだし
@@ -101,8 +105,7 @@ namespace Ixtevik.XitAssistant.ViewModel
                     else
                     {
                         // Only the timer is stopped; a delayed start task already queued by a
-                        // recent show still runs and starts the timer, even if the window was
-                        // hidden within three seconds.
+                        // recent show sees the window hidden and starts nothing.
                         ModelManager.GetInstance().StopRecommendTimer();
                     }
                 }
@@ -507,8 +510,9 @@ namespace Ixtevik.XitAssistant.ViewModel
                 timeoutMilliSec = (int)(timeout.Value.TotalMilliseconds);
             }
 
-            // Replaces the field without cancelling the old source, so a timer started before this
-            // one keeps running unless the panel changes in between.
+            // A timer started before this one is cancelled, so only the latest timeout collapses
+            // the window.
+            CancelToCompactTimer();
             mToCompactTimerCancellationTokenSource = new CancellationTokenSource();
             Task t = new Task(async () =>
             {

@@ -116,6 +116,16 @@ namespace Ixtevik.XitAssistant.ViewModel
         {
         }
 
+        /// <summary>
+        /// Unsubscribes from the ModelManager singleton so it no longer holds this instance.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            ModelManager.GetInstance().ModelStateChanged -= ModelStateChanged;
+
+            base.Dispose(disposing);
+        }
+
         #region Command
         public AsyncRelayCommand SendOrderCommand { get; }
 
@@ -135,13 +145,17 @@ namespace Ixtevik.XitAssistant.ViewModel
             IsInputFixed = true;
             StopInputTimer();
 
-            await ModelManager.GetInstance().ProcessUserInput(InputText);
-
-            // These run only if ProcessUserInput completes without throwing; on an exception the
-            // input stays disabled and fixed.
-            IsInputEnabled = true;
-            InputText = string.Empty;
-            IsInputFixed = false;
+            try
+            {
+                await ModelManager.GetInstance().ProcessUserInput(InputText);
+            }
+            finally
+            {
+                // Input is unlocked even when ProcessUserInput throws.
+                IsInputEnabled = true;
+                InputText = string.Empty;
+                IsInputFixed = false;
+            }
         }
         #endregion
 
