@@ -43,7 +43,7 @@ namespace Ixtevik.XitAssistant.Model
         public XitController()
         {
             // レジストリから起動アプリパスを取得
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(REG_XIT);
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(REG_XIT);
             if (key != null) {
                 var path = key.GetValue(REG_APP_PATH) as string;
                 var name = key.GetValue(REG_LAUNCHER_NAME) as string;
