@@ -104,9 +104,9 @@ namespace Ixtevik.Collaboration
                     // message queue. With a 30 s timeout, the window counts as hung only if it
                     // pumps no messages for that long.
                     var retresult =  SendMessageTimeout(hWnd, msg, UIntPtr.Zero, IntPtr.Zero, SendMessageTimeoutFlags.SMTO_NORMAL, SEND_MESSAGE_TIMEOUT_VALUE, out result);
-                    // GetLastError is called right after the call it checks. Any interop call
-                    // placed in between could overwrite the error code.
-                    var x = GetLastError();
+                    // The error code saved by the marshaller right after the call (SetLastError),
+                    // which the runtime's own native calls cannot overwrite.
+                    var x = Marshal.GetLastWin32Error();
 
                     //サービスが無い状態（フリーズ状態）を検知した場合
                     if (retresult.ToInt32() == 0 && x == ERROR_TIMEOUT)
