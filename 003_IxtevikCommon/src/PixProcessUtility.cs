@@ -72,7 +72,7 @@ namespace Ixtevik.Common
                     // prompt throws and ends in false.
                     psInfo.Verb = "runas";
                 }
-                var process = new Process(){ StartInfo = psInfo };
+                using var process = new Process(){ StartInfo = psInfo };
                 if( process.Start() == false ) return false;
                 return true;
             }
@@ -110,7 +110,8 @@ namespace Ixtevik.Common
                 // Only the first matching row is read, since a process id matches at most one
                 // running process.
                 if( Searcher == null ) return null;
-                using( var enm = Searcher.Get().GetEnumerator() )
+                using( var results = Searcher.Get() )
+                using( var enm = results.GetEnumerator() )
                 {
                     if( enm == null ) return null;
                     if( enm.MoveNext() == false ) return null;
