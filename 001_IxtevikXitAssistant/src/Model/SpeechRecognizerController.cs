@@ -163,14 +163,14 @@ namespace Ixtevik.XitAssistant.Model
             }
             // Handlers are added on every call, even when the engine already exists, so calling
             // this twice without releasing would register them twice.
-            mKeywordRecognition.LoadGrammarCompleted += KeyworkRecognitionLoadGrammarCompleted;
+            mKeywordRecognition.LoadGrammarCompleted += KeywordRecognitionLoadGrammarCompleted;
             // 文法を作成
             mTriggerWords = GetTriggerWords();
             // Loading is asynchronous; the microphone is bound and mHasDefaultDevice is set only
             // in the completion handler, so keyword listening cannot start before then.
             mKeywordRecognition.LoadGrammarAsync(new Grammar(new Choices(mTriggerWords.ToArray())));
             // 音声認識時のイベントハンドラを登録
-            mKeywordRecognition.SpeechRecognized += KeyworkRecognitionSpeechRecognized;
+            mKeywordRecognition.SpeechRecognized += KeywordRecognitionSpeechRecognized;
         }
 
         /// <summary>
@@ -190,8 +190,8 @@ namespace Ixtevik.XitAssistant.Model
             }
             this.IsWaitingKeyword = false;
             // Handlers are detached before Dispose, so no callback arrives on a disposed engine.
-            mKeywordRecognition.SpeechRecognized -= KeyworkRecognitionSpeechRecognized;
-            mKeywordRecognition.LoadGrammarCompleted -= KeyworkRecognitionLoadGrammarCompleted;
+            mKeywordRecognition.SpeechRecognized -= KeywordRecognitionSpeechRecognized;
+            mKeywordRecognition.LoadGrammarCompleted -= KeywordRecognitionLoadGrammarCompleted;
             mKeywordRecognition.Dispose();
             mKeywordRecognition = null;
             // The device is bound again when a new engine loads its grammar; until then keyword
@@ -387,7 +387,7 @@ namespace Ixtevik.XitAssistant.Model
         /// <para>SetInputToNull/SetInputToDefaultAudioDeviceが</para>
         /// <para>マイクスタンバイActive/非Activeに適応されてすでに解放済みなのか ?</para>
         /// </remarks>
-        void KeyworkRecognitionLoadGrammarCompleted(object? sender, LoadGrammarCompletedEventArgs e)
+        void KeywordRecognitionLoadGrammarCompleted(object? sender, LoadGrammarCompletedEventArgs e)
         {
             if (null == mKeywordRecognition)
             {
@@ -451,7 +451,7 @@ namespace Ixtevik.XitAssistant.Model
         }
 
         // キーワードを検出した
-        async void KeyworkRecognitionSpeechRecognized(object? sender, SpeechRecognizedEventArgs e)
+        async void KeywordRecognitionSpeechRecognized(object? sender, SpeechRecognizedEventArgs e)
         {
             // 認識候補外なら戻る
             if (!this.mTriggerWords.Contains(e.Result.Text))

@@ -11,7 +11,7 @@ namespace Ixtevik.XitAssistant.Properties
             new ResourceManager("Ixtevik.XitAssistant.Properties.Resources", typeof(Resources).Assembly);
 
         internal static string MSG_WAITING_INITIALIZE => sResourceManager.GetString(nameof(MSG_WAITING_INITIALIZE));
-        internal static string MGS_FIRST_INFO => sResourceManager.GetString(nameof(MGS_FIRST_INFO));
+        internal static string MSG_FIRST_INFO => sResourceManager.GetString(nameof(MSG_FIRST_INFO));
         internal static string MSG_AFTER_FIRST_ORDER => sResourceManager.GetString(nameof(MSG_AFTER_FIRST_ORDER));
         internal static string MSG_WAITING_VOICE_INPUT => sResourceManager.GetString(nameof(MSG_WAITING_VOICE_INPUT));
         internal static string MSG_PRIVACY_STATEMENT_DECLINED => sResourceManager.GetString(nameof(MSG_PRIVACY_STATEMENT_DECLINED));

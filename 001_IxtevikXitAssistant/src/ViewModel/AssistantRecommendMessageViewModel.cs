@@ -43,7 +43,7 @@ namespace Ixtevik.XitAssistant.ViewModel
         public event EventHandler<EventArgs>? UserInputTimeoutEvent;
         #endregion
 
-        #region Properities
+        #region Properties
         public string UserOrderMessage
         {
             get

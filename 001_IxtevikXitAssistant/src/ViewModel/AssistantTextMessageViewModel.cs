@@ -16,7 +16,7 @@ namespace Ixtevik.XitAssistant.ViewModel
         private string mUserOrderMessage = string.Empty;
         #endregion
 
-        #region Properities
+        #region Properties
         public string AssistantMessage
         {
             get
@@ -101,7 +101,7 @@ namespace Ixtevik.XitAssistant.ViewModel
                             case ServiceListState.Available:
                                 if (Properties.Settings.Default.IsFirstShow)
                                 {
-                                    AssistantMessage = Properties.Resources.MGS_FIRST_INFO;
+                                    AssistantMessage = Properties.Resources.MSG_FIRST_INFO;
                                 }
                                 else if (AssistantMessage == Properties.Resources.MSG_WAITING_INITIALIZE
                                     || AssistantMessage == Properties.Resources.MSG_ERR_NO_XIT

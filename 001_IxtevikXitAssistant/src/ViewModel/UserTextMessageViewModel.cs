@@ -33,7 +33,7 @@ namespace Ixtevik.XitAssistant.ViewModel
         public event EventHandler<EventArgs>? UserInputTimeoutEvent;
         #endregion
 
-        #region Properities
+        #region Properties
         public string InputText
         {
             get

@@ -23,7 +23,7 @@ namespace Ixtevik.XitAssistant.ViewModel
         private CancellationTokenSource? mCancellationTokenSource = null;
         #endregion
 
-        #region Properities
+        #region Properties
         public string UserMessageText
         {
             get { return userMessageText; }

@@ -9,10 +9,10 @@ namespace Ixtevik.XitAssistant.Model.Commands
         /// The broadcast type and IDs are converted into the reservation XML by the
         /// CreateRecordSchedule constructor.
         /// </summary>
-        public CommandCreateRecordSchedule(BroadcastType broadcastType, uint servicdId, uint eventId) :
+        public CommandCreateRecordSchedule(BroadcastType broadcastType, uint serviceId, uint eventId) :
             base()
         {
-            Value = new CreateRecordSchedule(broadcastType, servicdId, eventId);
+            Value = new CreateRecordSchedule(broadcastType, serviceId, eventId);
         }
     }
 }

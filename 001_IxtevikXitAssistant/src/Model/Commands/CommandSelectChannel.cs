@@ -8,13 +8,13 @@ namespace Ixtevik.XitAssistant.Model.Commands
     /// </summary>
     sealed class CommandSelectChannel : XmlCommand<SelectChannel>
     {
-        public CommandSelectChannel(BroadcastType broadcastType, uint servicdId) :
+        public CommandSelectChannel(BroadcastType broadcastType, uint serviceId) :
             base()
         {
             Value = new SelectChannel()
             {
                 BroadcastType = broadcastType,
-                ServiceID = servicdId,
+                ServiceID = serviceId,
             };
         }
     }
