@@ -103,13 +103,13 @@ namespace Ixtevik.Collaboration
                     // Message 0 is WM_NULL, which does nothing but must pass through the window's
                     // message queue. With a 30 s timeout, the window counts as hung only if it
                     // pumps no messages for that long.
-                    var retresult =  SendMessageTimeout(hWnd, msg, UIntPtr.Zero, IntPtr.Zero, SendMessageTimeoutFlags.SMTO_NORMAL, SEND_MESSAGE_TIMEOUT_VALUE, out result);
+                    var sendResult =  SendMessageTimeout(hWnd, msg, UIntPtr.Zero, IntPtr.Zero, SendMessageTimeoutFlags.SMTO_NORMAL, SEND_MESSAGE_TIMEOUT_VALUE, out result);
                     // The error code saved by the marshaller right after the call (SetLastError),
                     // which the runtime's own native calls cannot overwrite.
-                    var x = Marshal.GetLastWin32Error();
+                    var lastError = Marshal.GetLastWin32Error();
 
                     //サービスが無い状態（フリーズ状態）を検知した場合
-                    if (retresult.ToInt32() == 0 && x == ERROR_TIMEOUT)
+                    if (sendResult.ToInt32() == 0 && lastError == ERROR_TIMEOUT)
                     {
                         //プロセスを強制終了
                         parentProcess.Kill();

@@ -54,7 +54,7 @@ namespace Ixtevik.XitAssistant.Tests
         /// </summary>
         public static List<ServiceInfo> LocalServices() => Channels
             .Select(c => new XmlChannelInfo { BroadcastType = c.Broadcast, ServiceID = c.ServiceID.ToString(), ServiceName = c.ServiceName }
-                .ConvertToServiceList())
+                .ConvertToServiceInfo())
             .ToList();
     }
 }

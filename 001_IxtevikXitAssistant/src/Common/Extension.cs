@@ -33,11 +33,11 @@ namespace Ixtevik.XitAssistant.Common
         {
             string result = string.Empty;
 
-            var ads = value.GetApplied<NameAttribute>();
+            var attributes = value.GetApplied<NameAttribute>();
 
-            if (ads.Count() > 0)
+            if (attributes.Count() > 0)
             {
-                result = ads.First().Name;
+                result = attributes.First().Name;
             }
 
             return result;

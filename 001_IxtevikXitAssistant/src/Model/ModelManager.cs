@@ -15,7 +15,7 @@ namespace Ixtevik.XitAssistant.Model
 	public class ModelManager : ModelBase
 	{
 		private bool IsInitialized { get; set; } = false;
-		private SpeechRecognizerController mSpeechRecognizerModel;
+		private SpeechRecognizerController mSpeechRecognizerController;
 		private OrderController mOrderController;
 		private XitController mXitController;
 		private ProgramInfoController mProgramInfoController;
@@ -27,7 +27,7 @@ namespace Ixtevik.XitAssistant.Model
 		private ServiceListState mServiceListState;
 		private CancellationTokenSource mCancellationTokenSource;
 
-		public SpeechRecognizerController SpeechRecognizerController { get { return mSpeechRecognizerModel; } }
+		public SpeechRecognizerController SpeechRecognizerController { get { return mSpeechRecognizerController; } }
 		public OrderController OrderController { get { return mOrderController; } }
 		public XitController XitController { get { return mXitController; } }
 		public ProgramInfoController ProgramInfoController { get { return mProgramInfoController; } }
@@ -74,7 +74,7 @@ namespace Ixtevik.XitAssistant.Model
 		}
 		private ModelManager()
 		{
-			mSpeechRecognizerModel= new SpeechRecognizerController();
+			mSpeechRecognizerController= new SpeechRecognizerController();
 			mOrderController= new OrderController();
 			mXitController= new XitController();
 			mProgramInfoController= new ProgramInfoController();
@@ -110,17 +110,17 @@ namespace Ixtevik.XitAssistant.Model
 
 			// Handlers are attached before the recognizer initializes so state and blocking events
 			// raised during startup are not lost.
-			mSpeechRecognizerModel.OrderRecognitionStartBlocked+= SpeechRecognizerModelOrderRecognitionStartBlocked;
-			mSpeechRecognizerModel.SpeechRecognizeStateChangedEvent+= SpeechRecognizerModelSpeechRecognizeStateChangedEvent;
-			mSpeechRecognizerModel.VoiceOrderTimeoutEvent+= SpeechRecognizerModelVoiceOrderTimeoutEvent;
-			mSpeechRecognizerModel.PrivacyStatementDeclinedEvent += SpeechRecognizerModelPrivacyStatementDeclinedEvent;
-			mSpeechRecognizerModel.HypothesisGeneratedEvent += SpeechRecognizerModelHypothesisGeneratedEvent;
-			mSpeechRecognizerModel.ResultGenerated+= SpeechRecognizerModelResultGenerated;
+			mSpeechRecognizerController.OrderRecognitionStartBlocked+= SpeechRecognizerControllerOrderRecognitionStartBlocked;
+			mSpeechRecognizerController.SpeechRecognizeStateChangedEvent+= SpeechRecognizerControllerSpeechRecognizeStateChangedEvent;
+			mSpeechRecognizerController.VoiceOrderTimeoutEvent+= SpeechRecognizerControllerVoiceOrderTimeoutEvent;
+			mSpeechRecognizerController.PrivacyStatementDeclinedEvent += SpeechRecognizerControllerPrivacyStatementDeclinedEvent;
+			mSpeechRecognizerController.HypothesisGeneratedEvent += SpeechRecognizerControllerHypothesisGeneratedEvent;
+			mSpeechRecognizerController.ResultGenerated+= SpeechRecognizerControllerResultGenerated;
 			mOrderController.InterpretOrderStateChangedEvent+= OrderControllerInterpretOrderStateChangedEvent;
 			mNotificationController.RecommendCurrentEvent+= NotificationControllerRecommendCurrentEvent;
 
 			// takes a long time
-			await mSpeechRecognizerModel.InitializeAsync();
+			await mSpeechRecognizerController.InitializeAsync();
 
 			mOrderController.Initialize();
 			mXitController.Initialize();
@@ -137,20 +137,20 @@ namespace Ixtevik.XitAssistant.Model
 			});
 		}
 
-		private void SpeechRecognizerModelOrderRecognitionStartBlocked(object sender, EventArgs e)
+		private void SpeechRecognizerControllerOrderRecognitionStartBlocked(object sender, EventArgs e)
 		{
 			if (NotifyOrderRecognitionStartBlocked != null)
 				NotifyOrderRecognitionStartBlocked(this, e);
 		}
-		private void SpeechRecognizerModelVoiceOrderTimeoutEvent( object sender, EventArgs e )
+		private void SpeechRecognizerControllerVoiceOrderTimeoutEvent( object sender, EventArgs e )
 		{
 			VoiceOrderTimeout?.Invoke( sender, e );
 		}
-		private void SpeechRecognizerModelPrivacyStatementDeclinedEvent(object sender, EventArgs e)
+		private void SpeechRecognizerControllerPrivacyStatementDeclinedEvent(object sender, EventArgs e)
 		{
 			PrivacyStatementDeclined?.Invoke(sender, e);
 		}
-		private void SpeechRecognizerModelHypothesisGeneratedEvent(object sender, string arg)
+		private void SpeechRecognizerControllerHypothesisGeneratedEvent(object sender, string arg)
 		{
 			VoiceHypothesisGenerated?.Invoke(sender, arg);
 		}
@@ -161,15 +161,15 @@ namespace Ixtevik.XitAssistant.Model
 		/// </summary>
 		public async Task UnInitialize()
 		{
-			mSpeechRecognizerModel.OrderRecognitionStartBlocked-= SpeechRecognizerModelOrderRecognitionStartBlocked;
-			mSpeechRecognizerModel.PrivacyStatementDeclinedEvent-= SpeechRecognizerModelPrivacyStatementDeclinedEvent;
-			mSpeechRecognizerModel.VoiceOrderTimeoutEvent-= SpeechRecognizerModelVoiceOrderTimeoutEvent;
-			mSpeechRecognizerModel.ResultGenerated-= SpeechRecognizerModelResultGenerated;
-			mSpeechRecognizerModel.SpeechRecognizeStateChangedEvent-= SpeechRecognizerModelSpeechRecognizeStateChangedEvent;
-			mSpeechRecognizerModel.HypothesisGeneratedEvent-= SpeechRecognizerModelHypothesisGeneratedEvent;
+			mSpeechRecognizerController.OrderRecognitionStartBlocked-= SpeechRecognizerControllerOrderRecognitionStartBlocked;
+			mSpeechRecognizerController.PrivacyStatementDeclinedEvent-= SpeechRecognizerControllerPrivacyStatementDeclinedEvent;
+			mSpeechRecognizerController.VoiceOrderTimeoutEvent-= SpeechRecognizerControllerVoiceOrderTimeoutEvent;
+			mSpeechRecognizerController.ResultGenerated-= SpeechRecognizerControllerResultGenerated;
+			mSpeechRecognizerController.SpeechRecognizeStateChangedEvent-= SpeechRecognizerControllerSpeechRecognizeStateChangedEvent;
+			mSpeechRecognizerController.HypothesisGeneratedEvent-= SpeechRecognizerControllerHypothesisGeneratedEvent;
 			mOrderController.InterpretOrderStateChangedEvent-= OrderControllerInterpretOrderStateChangedEvent;
 			mNotificationController.RecommendCurrentEvent-= NotificationControllerRecommendCurrentEvent;
-			await mSpeechRecognizerModel.UnInitializeAsync();
+			await mSpeechRecognizerController.UnInitializeAsync();
 			mOrderController.UnInitialize();
 			mXitController.UnInitialize();
 			mProgramInfoController.UnInitialize();
@@ -183,12 +183,12 @@ namespace Ixtevik.XitAssistant.Model
 		public void StartWaitKeyword()
 		{
 			if ( SettingController.IsMicEnabled && ModelState == ModelState.Idle )
-				mSpeechRecognizerModel.StartWaitingKeyword(true);
+				mSpeechRecognizerController.StartWaitingKeyword(true);
 		}
 
 		public void StopWaitKeyword()
 		{
-			mSpeechRecognizerModel.StopWaitingKeyword(true);
+			mSpeechRecognizerController.StopWaitingKeyword(true);
 		}
 
 		/// <summary>
@@ -357,7 +357,7 @@ namespace Ixtevik.XitAssistant.Model
 		/// <summary>
 		/// async void handler: exceptions from ProcessUserInput are not observed by the recognizer.
 		/// </summary>
-		private async void SpeechRecognizerModelResultGenerated(object sender, string text)
+		private async void SpeechRecognizerControllerResultGenerated(object sender, string text)
 		{
 			if ( PauseNormalVoiceOrder )
 				return;
@@ -369,7 +369,7 @@ namespace Ixtevik.XitAssistant.Model
 		{
 			// Stops listening without the flag passed elsewhere, so no new keyword is heard while
 			// this input is analysed.
-			mSpeechRecognizerModel.StopWaitingKeyword(false);
+			mSpeechRecognizerController.StopWaitingKeyword(false);
 			UpdateModelState(ModelState.AnalyzingOrder);
 			Order order= await mOrderController.GetCommandAsync( mCancellationTokenSource.Token, userInput, mServiceInfos.GetList() );
 
@@ -400,7 +400,7 @@ namespace Ixtevik.XitAssistant.Model
 			{
 				UpdateModelState(ModelState.Idle, true, OrderType.Unclassifiable, ReturnCode.NotSupportedOrder);
 				if ( SettingController.IsMicEnabled )
-					mSpeechRecognizerModel.StartWaitingKeyword(true);
+					mSpeechRecognizerController.StartWaitingKeyword(true);
 				return;
 			}
 			UpdateModelState(ModelState.Idle);
@@ -414,14 +414,14 @@ namespace Ixtevik.XitAssistant.Model
 		/// </summary>
 		public async Task ProcessUserInputToRecommend( string userInput, IEnumerable<RankingProgramInfo> rankingProgramInfos )
 		{
-			mSpeechRecognizerModel.StopWaitingKeyword(false);
+			mSpeechRecognizerController.StopWaitingKeyword(false);
 			UpdateModelState(ModelState.AnalyzingOrder);
 			string answerIndex= await mOrderController.GetContentIndexAsyncToRecommend( mCancellationTokenSource.Token, userInput, rankingProgramInfos );
 			if ( answerIndex == null )
 			{
 				UpdateModelState(ModelState.Idle, true, OrderType.Unclassifiable, ReturnCode.NotSupportedOrder);
 				if ( SettingController.IsMicEnabled )
-					mSpeechRecognizerModel.StartWaitingKeyword(true);
+					mSpeechRecognizerController.StartWaitingKeyword(true);
 				return;
 			}
 			if ( NotifyRecommendContentSelected != null )
@@ -442,7 +442,7 @@ namespace Ixtevik.XitAssistant.Model
 			await ExecuteOrderAsync(mCancellationTokenSource.Token, order);
 		}
 
-		private void SpeechRecognizerModelSpeechRecognizeStateChangedEvent(object sender, SpeechRecognizeState state)
+		private void SpeechRecognizerControllerSpeechRecognizeStateChangedEvent(object sender, SpeechRecognizeState state)
 		{
 			switch (state)
 			{

@@ -73,9 +73,9 @@ namespace Ixtevik.XitAssistant.Model
 			uint nowEventId= 0;
 			if (now != null)
 			{
-				if (Enum.TryParse(typeof(BroadcastType), now.broadcast_type, out object av))
+				if (Enum.TryParse(typeof(BroadcastType), now.broadcast_type, out object parsedBroadcastType))
 				{
-					nowBroadcast = (BroadcastType)av;
+					nowBroadcast = (BroadcastType)parsedBroadcastType;
 				}
 				else if(
 					now.broadcast_type.Equals("TR"))

@@ -180,16 +180,16 @@ namespace Ixtevik.XitAssistant.Model
             {
                 // Ranking entries whose service is not in the local list for this broadcast type
                 // are dropped, so ServiceName always comes from local data.
-                var temp = mServiceInfos.GetList().Where(service => service.BroadcastType == broadcastType).Where(service => service.ServiceID == rank[i].program.service_id).FirstOrDefault();
-                if (temp != null)
+                var serviceInfo = mServiceInfos.GetList().Where(service => service.BroadcastType == broadcastType).Where(service => service.ServiceID == rank[i].program.service_id).FirstOrDefault();
+                if (serviceInfo != null)
                 {
                     // RoundtripKind keeps the offset or UTC marker of the start time. EndTime is
                     // start time plus duration, for example 21:00 + "00:54:00" = 21:54. An
                     // unparseable value throws.
                     var time = DateTime.Parse(rank[i].program.start_time, null, System.Globalization.DateTimeStyles.RoundtripKind);
-                    var dur = TimeSpan.Parse(rank[i].program.duration);
-                    var temp2 = new RankingProgramInfo() { BroadcastType = broadcastType, ServiceId = temp.ServiceID, Rank = rank[i].rank, Count = rank[i].count, ProgramName = rank[i].program.name, EventId = rank[i].program.event_id, ServiceName = temp.ServiceName, StartTime = time, EndTime = time.Add(dur) };
-                    programInfo.Add(temp2);
+                    var duration = TimeSpan.Parse(rank[i].program.duration);
+                    var rankingProgramInfo = new RankingProgramInfo() { BroadcastType = broadcastType, ServiceId = serviceInfo.ServiceID, Rank = rank[i].rank, Count = rank[i].count, ProgramName = rank[i].program.name, EventId = rank[i].program.event_id, ServiceName = serviceInfo.ServiceName, StartTime = time, EndTime = time.Add(duration) };
+                    programInfo.Add(rankingProgramInfo);
                 }
             }
             return programInfo;
@@ -266,13 +266,13 @@ namespace Ixtevik.XitAssistant.Model
             RankingInfo[] rank = await response.Content.ReadAsAsync<RankingInfo[]>();
             for (int i = 0; i < rank.Length; i++)
             {
-                var temp = mServiceInfos.GetList().Where(service => service.BroadcastType == broadcastType).Where(service => service.ServiceID == rank[i].program.service_id).FirstOrDefault();
-                if (temp != null)
+                var serviceInfo = mServiceInfos.GetList().Where(service => service.BroadcastType == broadcastType).Where(service => service.ServiceID == rank[i].program.service_id).FirstOrDefault();
+                if (serviceInfo != null)
                 {
                     var time = DateTime.Parse(rank[i].program.start_time, null, System.Globalization.DateTimeStyles.RoundtripKind);
-                    var dur = TimeSpan.Parse(rank[i].program.duration);
-                    var temp2 = new RankingProgramInfo() { BroadcastType = broadcastType, ServiceId = temp.ServiceID, Rank = rank[i].rank, Count = rank[i].count, ProgramName = rank[i].program.name, EventId = rank[i].program.event_id, ServiceName = temp.ServiceName, StartTime = time, EndTime = time.Add(dur) };
-                    programInfo.Add(temp2);
+                    var duration = TimeSpan.Parse(rank[i].program.duration);
+                    var rankingProgramInfo = new RankingProgramInfo() { BroadcastType = broadcastType, ServiceId = serviceInfo.ServiceID, Rank = rank[i].rank, Count = rank[i].count, ProgramName = rank[i].program.name, EventId = rank[i].program.event_id, ServiceName = serviceInfo.ServiceName, StartTime = time, EndTime = time.Add(duration) };
+                    programInfo.Add(rankingProgramInfo);
                 }
             }
             return programInfo;

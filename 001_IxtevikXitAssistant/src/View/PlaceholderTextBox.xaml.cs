@@ -11,11 +11,11 @@ namespace Ixtevik.XitAssistant.View
     {
         public string PlaceholderText
         {
-            get => (string)GetValue(PlaceholderProperty);
-            set => SetValue(PlaceholderProperty, value);
+            get => (string)GetValue(PlaceholderTextProperty);
+            set => SetValue(PlaceholderTextProperty, value);
         }
 
-        public static readonly DependencyProperty PlaceholderProperty =
+        public static readonly DependencyProperty PlaceholderTextProperty =
             DependencyProperty.Register("PlaceholderText", typeof(string), typeof(PlaceholderTextBox),
             new PropertyMetadata(string.Empty, OnPlaceholderTextChanged));
 
@@ -45,9 +45,9 @@ namespace Ixtevik.XitAssistant.View
             }
         }
 
-        private static void OnTextChanged(object c, TextChangedEventArgs t)
+        private static void OnTextChanged(object sender, TextChangedEventArgs e)
         {
-            if (c is not PlaceholderTextBox selfTextBox)
+            if (sender is not PlaceholderTextBox selfTextBox)
             {
                 return;
             }

@@ -301,11 +301,11 @@ namespace Ixtevik.XitAssistant.ViewModel
             IsInputFixed = true;
             StopInputTimer();
             
-            // Only the shown entries are passed on; e.g. 5 programs give num 3, 2 programs give
-            // num 2.
-            int num = Math.Min(mRankingProgramInfo.Count, MAX_MESSAGES);
-            var mRankingProgramInfos = mRankingProgramInfo.GetRange(0, num);
-            await ModelManager.GetInstance().ProcessUserInputToRecommend(order, mRankingProgramInfos);
+            // Only the shown entries are passed on; e.g. 5 programs give 3 shown, 2 programs give
+            // 2 shown.
+            int shownCount = Math.Min(mRankingProgramInfo.Count, MAX_MESSAGES);
+            var shownRankingProgramInfos = mRankingProgramInfo.GetRange(0, shownCount);
+            await ModelManager.GetInstance().ProcessUserInputToRecommend(order, shownRankingProgramInfos);
 
             IsInputEnabled = true;
             InputText = string.Empty;

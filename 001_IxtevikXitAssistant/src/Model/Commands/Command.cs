@@ -68,8 +68,8 @@ namespace Ixtevik.XitAssistant.Model.Commands
                 // CollaborationApp.
                 if ((int)PipeTargetType.CollaborationApp == (int)PipeTarget)
                 {
-                    var dProcess = Process.GetCurrentProcess();
-                    return $"{Command.APP_COLLABORATION_PIPE_NAME}_{dProcess.SessionId}";
+                    var currentProcess = Process.GetCurrentProcess();
+                    return $"{Command.APP_COLLABORATION_PIPE_NAME}_{currentProcess.SessionId}";
                 }
                 else
                 {
@@ -117,7 +117,7 @@ namespace Ixtevik.XitAssistant.Model.Commands
             xmlRequest.Type = XML.Base.Type_Request;
             xmlRequest.CommandId = XML.Base.GenerateCommandId();
 
-            using (var className = new DualNamedPipeClientManaged())
+            using (var pipeClient = new DualNamedPipeClientManaged())
             {
                 using (var handle = new ManualResetEvent(false))
                 {
@@ -144,7 +144,7 @@ namespace Ixtevik.XitAssistant.Model.Commands
                         }
                     };
 
-                    if (className.SetReadCallback(callback, ref callbackParam) != (uint)0)
+                    if (pipeClient.SetReadCallback(callback, ref callbackParam) != (uint)0)
                     {
                         return HttpStatusCode.InternalServerError;
                     }
@@ -155,7 +155,7 @@ namespace Ixtevik.XitAssistant.Model.Commands
                     // for example 300 tries for 30 s.
                     while (true)
                     {
-                        if (0 == className.Create(PipeName, 3221225472U, 3U, IntPtr.Zero, 3U, 1073741952U, IntPtr.Zero))
+                        if (0 == pipeClient.Create(PipeName, 3221225472U, 3U, IntPtr.Zero, 3U, 1073741952U, IntPtr.Zero))
                         {
                             break;
                         }
@@ -179,7 +179,7 @@ namespace Ixtevik.XitAssistant.Model.Commands
                         writeBytes = System.Text.Encoding.Unicode.GetBytes(text);
                     }
 
-                    if (className.Write(writeBytes, (uint)writeBytes.Length) != (uint)0)
+                    if (pipeClient.Write(writeBytes, (uint)writeBytes.Length) != (uint)0)
                     {
                         return HttpStatusCode.InternalServerError;
                     }

@@ -84,7 +84,7 @@ namespace Ixtevik.XitAssistant.Model.Commands.XML
         /// チャンネル情報をModelのサービス情報に変換する
         /// </summary>
         /// <returns></returns>
-        public Model.ServiceInfo ConvertToServiceList()
+        public Model.ServiceInfo ConvertToServiceInfo()
         {
             // "TR" maps to TD; any unknown or missing value gives None.
             ServiceInfo serviceInfo = new ServiceInfo();

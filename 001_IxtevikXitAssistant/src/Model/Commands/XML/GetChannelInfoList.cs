@@ -39,7 +39,7 @@ namespace Ixtevik.XitAssistant.Model.Commands.XML
             // A response with no ChannelInfo elements leaves the caller's list as it was.
             if (ChannelInfos is not null)
             {
-                IEnumerable<ServiceInfo> convertedList = ChannelInfos.Select(channel => channel.ConvertToServiceList());
+                IEnumerable<ServiceInfo> convertedList = ChannelInfos.Select(channel => channel.ConvertToServiceInfo());
                 serviceList = convertedList.ToList();
             }
         }
