@@ -11,7 +11,6 @@ using Ixtevik.Common;
 using Ixtevik.XitAssistant.Properties;
 using Ixtevik.XitAssistant.View;
 using Ixtevik.XitAssistant.ViewModel;
-using PResource = Ixtevik.XitAssistant.Properties.Resources;
 using Process = System.Diagnostics.Process;
 using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 using Task = System.Threading.Tasks.Task;
@@ -347,14 +346,11 @@ namespace Ixtevik.XitAssistant
                     return isOk;
                 }
 
-                var assemblyName = System.Reflection.Assembly.GetExecutingAssembly().GetName();
-                var name = assemblyName.Name;
                 var moduleInfo = Process.GetCurrentProcess().MainModule;
                 if (moduleInfo == null)
                 {
                     return isOk;
                 }
-                var fileName = moduleInfo.FileName;
 
                 //// 自動起動レジストリ登録
                 regkey.SetValue(System.Windows.Forms.Application.ProductName, System.Windows.Forms.Application.ExecutablePath);

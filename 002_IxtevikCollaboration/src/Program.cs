@@ -99,7 +99,7 @@ namespace Ixtevik.Collaboration
                     IntPtr hWnd = Ixtevik.Common.PixProcessUtility.GetWindowHandleByProcessId(pid);
 
                     UIntPtr result = UIntPtr.Zero;
-                    uint msg = (uint)0;
+                    uint msg = 0;
                     // Message 0 is WM_NULL, which does nothing but must pass through the window's
                     // message queue. With a 30 s timeout, the window counts as hung only if it
                     // pumps no messages for that long.

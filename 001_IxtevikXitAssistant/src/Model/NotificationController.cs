@@ -86,7 +86,7 @@ namespace Ixtevik.XitAssistant.Model
 				nowEventId= now.event_id;
 			}
 			if (current.BroadcastType == nowBroadcast
-				&& (long)current.ServiceId == nowServiceId
+				&& current.ServiceId == nowServiceId
 				&& current.EventId == nowEventId)
 				return;
 

@@ -186,9 +186,9 @@ namespace Ixtevik.XitAssistant.Model
             // The service version in config and in the client options must be changed together.
             GPTConfiguration config = new()
             {
-                Endpoint = (Settings.Default.ChatEndpoint),
-                Version = ("2024-06-01"),
-                DeploymentName = ("command_assistant_gpt"),
+                Endpoint = Settings.Default.ChatEndpoint,
+                Version = "2024-06-01",
+                DeploymentName = "command_assistant_gpt",
                 Key = (Utility.GetDecStr("hFA4qBEWkQ6TaWqcqsqZrgx1EGgkgGtgnCSwEsuhR7IBvXdBzqPHVpw6eUUGbz20J9roWvsAf7YDnag0Mm6F9Q=="))
             };
 
@@ -278,7 +278,7 @@ namespace Ixtevik.XitAssistant.Model
                 
                 // ユーザー部分を用意
                 // 音声認識文字列（GPTへの入力用文字）
-                var inputString = ("[CMD] " + inputSource);
+                var inputString = "[CMD] " + inputSource;
                 var messages = new List<ChatMessage>
                 {
                     new SystemChatMessage(systemMessageString),
@@ -289,16 +289,10 @@ namespace Ixtevik.XitAssistant.Model
                 // the same request and channel list.
                 ChatCompletionOptions chatCompletionOptions = new()
                 {
-                    Temperature = (float)0,
-                    MaxOutputTokenCount = (int)(OUTPUT_TOKEN_LENGTH_GPT35_TURBO_16K),
-                    FrequencyPenalty = (float)0,
-                    PresencePenalty = (float)0,
-                };
-
-                // This object is built but never passed; the request below takes the token itself.
-                System.ClientModel.Primitives.RequestOptions requestOption = new()
-                {
-                    CancellationToken = cancellationToken,
+                    Temperature = 0,
+                    MaxOutputTokenCount = OUTPUT_TOKEN_LENGTH_GPT35_TURBO_16K,
+                    FrequencyPenalty = 0,
+                    PresencePenalty = 0,
                 };
 
                 // ここが遅い
@@ -382,7 +376,7 @@ namespace Ixtevik.XitAssistant.Model
             foreach (var info in rankingProgramInfos)
             {
                 // 番組名 開始時刻 ～ 終了時刻 サービス名
-                programListStr += ($"\r\n・{info.ProgramName} {info.StartTime} ～ {info.EndTime} {info.ServiceName}");
+                programListStr += $"\r\n・{info.ProgramName} {info.StartTime} ～ {info.EndTime} {info.ServiceName}";
             }
             systemMessageString = SYSTEM_ORDER_FOR_SELECT_CONTENT_BASE + programListStr;
 
@@ -395,7 +389,7 @@ namespace Ixtevik.XitAssistant.Model
 
                 // ユーザー部分を用意
                 // 音声認識文字列（GPTへの入力用文字）
-                var inputString = ("[CMD] " + inputSource);
+                var inputString = "[CMD] " + inputSource;
                 var messages = new List<ChatMessage>
                 {
                     new SystemChatMessage(systemMessageString),
@@ -404,15 +398,10 @@ namespace Ixtevik.XitAssistant.Model
 
                 ChatCompletionOptions chatCompletionOptions = new()
                 {
-                    Temperature = (float)0,
-                    MaxOutputTokenCount = (int)(OUTPUT_TOKEN_LENGTH_GPT35_TURBO_16K), // OUTPUT_TOKEN_LENGTH_GPT35_TURBO_16K
-                    FrequencyPenalty = (float)0,
-                    PresencePenalty = (float)0,
-                };
-
-                System.ClientModel.Primitives.RequestOptions requestOption = new()
-                {
-                    CancellationToken = cancellationToken,
+                    Temperature = 0,
+                    MaxOutputTokenCount = OUTPUT_TOKEN_LENGTH_GPT35_TURBO_16K,
+                    FrequencyPenalty = 0,
+                    PresencePenalty = 0,
                 };
 
                 // ここが遅い

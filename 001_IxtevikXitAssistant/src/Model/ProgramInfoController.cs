@@ -69,7 +69,7 @@ namespace Ixtevik.XitAssistant.Model
     {
         private static HttpClient? sHttpClient;
 
-        private const string ACCEPT_HEADER = ("application/json");
+        private const string ACCEPT_HEADER = "application/json";
         // API-KEY
         private const string API_KEY = ("xq1xuL+JB+ILLOJPNnkfueGiy7Yvb5ddas9lmLqJk3lCeXi2alnlEKR1iD9lUVFeXTfvRhpJU4iWshgISC98AA==");
 
@@ -109,10 +109,10 @@ namespace Ixtevik.XitAssistant.Model
             try
             {
                 // 地上波、BS、CS別に取得して、結合し、降順で返す
-                ranking = (await ModelManager.GetInstance().ProgramInfoController.GetRankingAsync(BroadcastType.TD));
-                var ranking2 = (await ModelManager.GetInstance().ProgramInfoController.GetRankingAsync(BroadcastType.BS));
+                ranking = await ModelManager.GetInstance().ProgramInfoController.GetRankingAsync(BroadcastType.TD);
+                var ranking2 = await ModelManager.GetInstance().ProgramInfoController.GetRankingAsync(BroadcastType.BS);
                 ranking.AddRange(ranking2);
-                var ranking3 = (await ModelManager.GetInstance().ProgramInfoController.GetRankingAsync(BroadcastType.CS));
+                var ranking3 = await ModelManager.GetInstance().ProgramInfoController.GetRankingAsync(BroadcastType.CS);
                 ranking.AddRange(ranking3);
             }
             catch (Exception)
@@ -171,9 +171,6 @@ namespace Ixtevik.XitAssistant.Model
                 return programInfo;
             }
 
-            // 応答内容の読み込み
-            String strHeader = await response.Content.ReadAsStringAsync();
-
             // ボディ取得
             RankingInfo[] rank = await response.Content.ReadAsAsync<RankingInfo[]>();
             for (int i = 0; i < rank.Length; i++)
@@ -205,10 +202,10 @@ namespace Ixtevik.XitAssistant.Model
             try
             {
                 // 地上波、BS、CS別に取得して、結合し、降順で返す
-                ranking = (await ModelManager.GetInstance().ProgramInfoController.GetReservationRanking(BroadcastType.TD));
-                var ranking2 = (await ModelManager.GetInstance().ProgramInfoController.GetReservationRanking(BroadcastType.BS));
+                ranking = await ModelManager.GetInstance().ProgramInfoController.GetReservationRanking(BroadcastType.TD);
+                var ranking2 = await ModelManager.GetInstance().ProgramInfoController.GetReservationRanking(BroadcastType.BS);
                 ranking.AddRange(ranking2);
-                var ranking3 = (await ModelManager.GetInstance().ProgramInfoController.GetReservationRanking(BroadcastType.CS));
+                var ranking3 = await ModelManager.GetInstance().ProgramInfoController.GetReservationRanking(BroadcastType.CS);
                 ranking.AddRange(ranking3);
             }
             catch (Exception)
@@ -259,9 +256,6 @@ namespace Ixtevik.XitAssistant.Model
                 return programInfo;
             }
 
-            // 応答内容の読み込み
-            String strHeader = await response.Content.ReadAsStringAsync();
-
             // ボディ取得
             RankingInfo[] rank = await response.Content.ReadAsAsync<RankingInfo[]>();
             for (int i = 0; i < rank.Length; i++)
@@ -293,14 +287,14 @@ namespace Ixtevik.XitAssistant.Model
                 });
 
                 // サーバURLの設定
-                sHttpClient.BaseAddress = new Uri((Settings.Default.RankingServerAddress));	// 頼れる君
+                sHttpClient.BaseAddress = new Uri(Settings.Default.RankingServerAddress);	// 頼れる君
 
                 // HTTPリクエストデフォルトヘッダの設定
                 sHttpClient.DefaultRequestHeaders.Add("X-Api-Key", Utility.GetDecStr(API_KEY));
                 // The Accept header is cleared before JSON is added, so only application/json is
                 // sent.
                 sHttpClient.DefaultRequestHeaders.Accept.Clear();
-                sHttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue((ACCEPT_HEADER)));
+                sHttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(ACCEPT_HEADER));
                 sHttpClient.DefaultRequestHeaders.AcceptCharset.Add(new StringWithQualityHeaderValue("UTF-8"));
             }
         }

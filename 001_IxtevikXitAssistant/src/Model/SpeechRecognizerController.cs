@@ -5,7 +5,6 @@ using System.Speech.Recognition;
 using System.Threading;
 using System.Threading.Tasks;
 using Ixtevik.XitAssistant.Common;
-using Eum = Ixtevik.XitAssistant.Common.EnumExtensions;
 using Prop = Ixtevik.XitAssistant.Properties.Settings;
 
 #pragma warning disable CA1416 // プラットフォームの互換性を検証

@@ -168,7 +168,7 @@ namespace Ixtevik.XitAssistant.ViewModel
                     {
                         AssistantViewRankingVM.ClearInfo();
                         // いらなくなったメッセージビューの音声入力はとめる
-                        bool byTimeout = (value != MessageType.AssistantReservationRanking) ? true : false;
+                        bool byTimeout = value != MessageType.AssistantReservationRanking;
                         if (byTimeout)
                         {
                             AssistantViewRankingVM.CancelShowUserInputTimer();
@@ -178,7 +178,7 @@ namespace Ixtevik.XitAssistant.ViewModel
                     if (value != MessageType.AssistantReservationRanking)
                     {
                         AssistantReservationRankingVM.ClearInfo();
-                        bool byTimeout = (value != MessageType.AssistantViewRanking) ? true : false;
+                        bool byTimeout = value != MessageType.AssistantViewRanking;
                         if (byTimeout)
                         {
                             AssistantReservationRankingVM.CancelShowUserInputTimer();

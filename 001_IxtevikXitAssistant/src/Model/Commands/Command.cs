@@ -66,7 +66,7 @@ namespace Ixtevik.XitAssistant.Model.Commands
                 // The app pipe is per session, for example "..._1" in session 1, so the assistant
                 // reaches the viewer running in its own session. PipeTarget defaults to
                 // CollaborationApp.
-                if ((int)PipeTargetType.CollaborationApp == (int)PipeTarget)
+                if (PipeTargetType.CollaborationApp == PipeTarget)
                 {
                     var currentProcess = Process.GetCurrentProcess();
                     return $"{Command.APP_COLLABORATION_PIPE_NAME}_{currentProcess.SessionId}";
@@ -144,7 +144,7 @@ namespace Ixtevik.XitAssistant.Model.Commands
                         }
                     };
 
-                    if (pipeClient.SetReadCallback(callback, ref callbackParam) != (uint)0)
+                    if (pipeClient.SetReadCallback(callback, ref callbackParam) != 0)
                     {
                         return HttpStatusCode.InternalServerError;
                     }
@@ -179,7 +179,7 @@ namespace Ixtevik.XitAssistant.Model.Commands
                         writeBytes = System.Text.Encoding.Unicode.GetBytes(text);
                     }
 
-                    if (pipeClient.Write(writeBytes, (uint)writeBytes.Length) != (uint)0)
+                    if (pipeClient.Write(writeBytes, (uint)writeBytes.Length) != 0)
                     {
                         return HttpStatusCode.InternalServerError;
                     }
