@@ -143,7 +143,7 @@ namespace Ixtevik.XitAssistant.Model
         private Queue<Task> mTaskQueue;
 
         /// <summary>
-        /// Not read in the code shown.
+        /// Never read.
         /// </summary>
         private DateTime mLastSummarizeTime = DateTime.MinValue;        // 要約実行時刻
         private string DeploymentName { get; set; }	// デプロイ名
